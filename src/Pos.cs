@@ -1,0 +1,345 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO.Ports;
+using System.Runtime.Remoting.Channels;
+using System.Windows.Forms;
+using System.Linq;
+using System.Media;
+
+
+namespace PosTester
+{
+    public class Pos : UserControl
+    {
+        #region Properties
+        public static string DataResived = "";
+        private IContainer components = null;
+        public static List<PortsHa> PortHa = null;
+        private static List<SerialPort> serialPort = new List<SerialPort>();
+        #endregion
+
+        #region GUI Events
+        public Pos()
+        {
+            InitializeComponent();
+        }
+        private void CallerID_Load(object sender, EventArgs e)
+        {
+
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+        #endregion
+
+        #region Process Events
+        public delegate void customHandler1(string data);
+        public delegate void MyDele(string data);
+        private event customHandler1 DataReceived1;
+        public event customHandler1 DataReceived;
+        string InputData = string.Empty;
+        /// <summary>
+        /// SerialPort raises DataReceived on a worker thread, so handlers of DataReceived must
+        /// marshal to the UI thread. Each call sees only what has arrived so far.
+        /// </summary>
+        public void sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            SerialPort sp = (SerialPort)sender;
+            if (!sp.IsOpen)
+                return;
+
+            InputData = sp.ReadExisting();
+            if (InputData != string.Empty)
+            {
+                if (InputData.Contains("www.callerid-device.example"))
+                {
+                    if (InputData.ToLower().Contains("www"))
+                    {
+                        // "COM7" becomes "7". int.Parse throws for port names that do not end in
+                        // digits.
+                        var portnumber = sp.PortName.ToLower().Replace("com", "");
+                        // Drops any earlier entry for the same COM number, so a repeated banner
+                        // replaces it. SingleOrDefault throws if two entries share a ComNumber.
+                        var exportPort = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(portnumber));
+                        if (exportPort != null)
+                            PortHa.Remove(exportPort);
+                        var newport = new PortsHa()
+                        {
+                            ComName = sp.PortName,
+                            Number = PortHa.Count + 1,
+                            ComNumber = int.Parse(portnumber)
+                        };
+                        PortHa.Add(newport);
+
+                        sp.WriteLine("L?@");
+                        // ReadExisting does not wait, so this pause gives the reply to the
+                        // line-count query time to arrive.
+                        System.Threading.Thread.Sleep(10);
+                        var readlineCount = sp.ReadExisting();
+                        int readline = 4;
+                        try
+                        {
+                            if (readlineCount.Trim() != "")
+                            {
+                                // Only the first character of the reply is read, so one digit is
+                                // the most a line count can be. An empty or unparsable reply keeps
+                                // the default of 4.
+                                readline = int.Parse(readlineCount.Replace("L?@\r", "").Substring(0, 1));
+                            }
+                        }
+                        catch
+                        {
+                            readline = 4;
+                        }
+                        // Finds the entry just added, which relies on its Number being equal to
+                        // the list count after Add.
+                        var resultPort = PortHa.FirstOrDefault(n => n.Number == PortHa.Count);
+                        if (resultPort != null)
+                        {
+                            resultPort.Line = readline;
+                            resultPort.State = true;
+                        }
+                    }
+                    // Ports are renumbered in COM order after each banner. Each port gets a
+                    // contiguous block of global line numbers, and hd holds the sum of the line
+                    // counts of all earlier ports. Example: COM3 with 4 lines gets 1..4, then COM5
+                    // with 2 lines gets 5..6.
+                    PortHa = PortHa.OrderBy(n => n.ComNumber).ToList();
+                    int hd = 0;
+                    for (int i = 0; i < PortHa.Count; i++)
+                    {
+                        if (i == 0)
+                        {
+                            PortHa[i].MinLineNumber = 1;
+                            PortHa[i].MaxLineNumber = PortHa[i].Line;
+                        }
+                        else
+                        {
+                            hd = hd + PortHa[i - 1].Line;
+                            PortHa[i].MinLineNumber = PortHa[i - 1].MaxLineNumber + 1;
+                            PortHa[i].MaxLineNumber = hd + PortHa[i].Line;
+                        }
+                    }
+                }
+                else
+                {
+
+                    if (InputData.StartsWith("\r") && InputData.EndsWith("\n"))
+                    {
+                        InputData = InputData.Remove(0, 2);
+                    }
+                    var CallerIDNumber = sp.PortName.ToLower().Replace("com", "");
+                    var nm = "Po:" + CallerIDNumber;
+                    var mnl = "";
+                    var hnd = "";
+                    var ltwo = "";
+                    var nu = "";
+
+                    // If the port is unknown or hnd is not numeric, nu and mnl stay empty. The
+                    // message then goes out without those prefixes.
+                    try
+                    {
+                        var thisport = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(CallerIDNumber));
+                        if (thisport != null)
+                        {
+                            if (InputData.Contains("C") && InputData.Contains("@"))
+                            {
+                                // The line number is the text before the first 'C' or 'H', with
+                                // 'L' and line breaks removed. The HND check runs second and wins
+                                // if both match.
+                                hnd = InputData.Split('C')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
+                            }
+                            if (InputData.Contains("HND"))
+                            {
+                                hnd = InputData.Split('H')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
+                            }
+                            if (hnd.Trim() != "")
+                            {
+                                // Turns the box's local line into a global one. Example:
+                                // MinLineNumber 5 and hnd "2" give MNL:6.
+                                mnl = "MNL:" + (thisport.MinLineNumber + int.Parse(hnd) - 1);
+                            }
+                            else
+                            {
+                                mnl = "MNL:Noline";
+                            }
+                            nu = "NU:" + thisport.Number;
+
+
+                        }
+                    }
+                    catch { }
+
+                    try
+                    {
+                        // Data that contains "POS" is never forwarded.
+                        if (!InputData.Contains("POS"))
+                        {
+                            if (InputData.Contains("C") && InputData.Contains("@"))
+                            {
+                                InputData = InputData.Replace("\n", "");                                
+                                // The output is "NU:<n>Po:<com>MNL:<line><data>" followed by a
+                                // newline.
+                                DataReceived(nu + nm + mnl + InputData + "\n");
+                            }
+                            else if (InputData.Contains("HND"))
+                            {
+                                InputData = InputData.Replace("\n", "");
+                                InputData = InputData.Replace("\r", "");
+
+                                DataReceived(nu + nm + mnl + InputData + "\n");
+                                
+                            }
+                            else
+                            {
+                                InputData = InputData.Replace("\n\n", "\n");
+                                DataReceived(InputData);
+                            }
+                        }
+                    }
+                    catch
+                    {
+                        // Raising the event with no subscriber throws and lands here. If
+                        // subscribers exist, they get "PortChanged" instead.
+                        if (DataReceived != null)
+                        {
+                            DataReceived("PortChanged");
+                        }
+                        else
+                        {
+                            DataReceived1 = DataReceived;
+                            if (InputData != "")
+                            {
+                                DataReceived1(InputData);
+                            }
+                        }
+                    }
+
+                }
+            }
+        }
+
+        public void Start()
+        {
+            Start("", 115200);
+        }
+        public void Start(string pn, Int32 BoundRate)
+        {
+
+
+            // Only PortHa is reset here, not serialPort. Call Stop before calling Start again, or
+            // ports from the earlier Start stay in the list.
+            PortHa = new List<PortsHa>();
+
+            string[] ports = SerialPortService.GetAvailableSerialPorts();
+            string[] comNames = SerialPort.GetPortNames();
+            // An empty pn selects every port, and names are compared without regard to case.
+            foreach (var item in comNames.Where(x => x.ToUpper() == pn.ToUpper() || pn == ""))
+            {
+                // A baud rate of 0 falls back to 1200.
+                Int32 bRound = BoundRate == 0 ? 1200 : BoundRate;
+                SerialPort sp = new SerialPort(item, bRound, Parity.None, 8, StopBits.One);
+                sp.Handshake = Handshake.None;
+                sp.ReadTimeout = 100;
+                sp.RtsEnable = true;
+                sp.WriteTimeout = 100;
+                sp.DataReceived += new SerialDataReceivedEventHandler(sp_DataReceived);                
+                serialPort.Add(sp);
+            }
+
+            System.Threading.Thread.Sleep(100);
+            try
+            {
+                foreach (SerialPort item in serialPort)
+                {
+                    try
+                    {
+                        if (!item.IsOpen)
+                        {
+                            item.Open();
+                        }
+                        // Sends the probe character. Only replies carrying the banner text add the
+                        // port to PortHa.
+                        item.Write("@");
+                    }
+                    catch { }
+
+                }
+            }
+            catch { }
+            
+
+        }
+        public void Stop()
+        {
+            try
+            {
+                foreach (var item in serialPort)
+                {
+                    try
+                    {
+                        if (item.IsOpen)
+                        {
+                            item.Close();
+                        }
+                    }
+                    catch
+                    {
+                        continue;
+                    }
+                }
+                // The list is cleared even if some ports failed to close.
+                serialPort.Clear();
+            }
+            catch { }
+        }
+
+
+        private System.Windows.Forms.PictureBox pictureBox1;     
+        #endregion
+
+        #region Functions
+        private void InitializeComponent()
+        {
+            this.pictureBox1 = new System.Windows.Forms.PictureBox();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            this.SuspendLayout();
+            // 
+            // pictureBox1
+            // 
+            this.pictureBox1.Location = new System.Drawing.Point(0, 0);
+            this.pictureBox1.Name = "pictureBox1";
+            this.pictureBox1.Size = new System.Drawing.Size(67, 39);
+            this.pictureBox1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
+            this.pictureBox1.TabIndex = 0;
+            this.pictureBox1.TabStop = false;
+            // 
+            // POS
+            // 
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
+            this.BackColor = System.Drawing.Color.Maroon;
+            this.Controls.Add(this.pictureBox1);
+            this.MaximumSize = new System.Drawing.Size(67, 39);
+            this.MinimumSize = new System.Drawing.Size(67, 39);
+            this.Name = "POS";
+            this.Size = new System.Drawing.Size(67, 39);
+            this.Load += new System.EventHandler(this.CallerID_Load);
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            this.ResumeLayout(false);
+
+        }
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+
+        }
+        #endregion
+    }
+}
