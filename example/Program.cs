@@ -17,7 +17,7 @@ namespace PosTester
 
             var form = new Form { Text = "PosTester" };
             var pos = new Pos();
-            var list = new ListBox { Top = 45, Width = 400, Height = 200 };
+            var list = new ListBox { Top = 45, Width = 260, Height = 200 };
             form.Controls.Add(pos);
             form.Controls.Add(list);
 
