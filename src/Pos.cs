@@ -207,8 +207,8 @@ namespace PosTester
                     }
                     catch
                     {
-                        // Raising the event with no subscriber throws and lands here. If
-                        // subscribers exist, they get "PortChanged" instead.
+                        // Raising the event with no subscriber throws and lands here, and the data
+                        // is dropped. If subscribers exist, they get "PortChanged" instead.
                         if (DataReceived != null)
                         {
                             DataReceived("PortChanged");
@@ -218,7 +218,7 @@ namespace PosTester
                             DataReceived1 = DataReceived;
                             if (InputData != "")
                             {
-                                DataReceived1(InputData);
+                                DataReceived1?.Invoke(InputData);
                             }
                         }
                     }

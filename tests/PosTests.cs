@@ -82,6 +82,10 @@ namespace PosTester.Tests
                 Assert.True(registered.State);
                 Assert.Equal(1, registered.MinLineNumber);
                 Assert.Equal(2, registered.MaxLineNumber);
+
+                // With no subscriber, a record is dropped without an exception.
+                box.SendCall(2, "5551234");
+                Deliver(pos, host);
             }
             using (var box = new CallerIdBox("COM7", ""))
             using (var host = OpenHost("COM7"))
