@@ -67,14 +67,15 @@ namespace PosTester
                         // digits.
                         var portnumber = sp.PortName.ToLower().Replace("com", "");
                         // Drops any earlier entry for the same COM number, so a repeated banner
-                        // replaces it. SingleOrDefault throws if two entries share a ComNumber.
+                        // replaces it under the same Number. SingleOrDefault throws if two entries
+                        // share a ComNumber.
                         var exportPort = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(portnumber));
                         if (exportPort != null)
                             PortHa.Remove(exportPort);
                         var newport = new PortsHa()
                         {
                             ComName = sp.PortName,
-                            Number = PortHa.Count + 1,
+                            Number = exportPort?.Number ?? PortHa.Count + 1,
                             ComNumber = int.Parse(portnumber)
                         };
                         PortHa.Add(newport);
@@ -99,9 +100,8 @@ namespace PosTester
                         {
                             readline = 4;
                         }
-                        // Finds the entry just added, which relies on its Number being equal to
-                        // the list count after Add.
-                        var resultPort = PortHa.FirstOrDefault(n => n.Number == PortHa.Count);
+                        // The entry just added.
+                        var resultPort = newport;
                         if (resultPort != null)
                         {
                             resultPort.Line = readline;

@@ -114,6 +114,11 @@ namespace PosTester.Tests
                 Assert.Equal(new[] { 1, 5 }, Pos.PortHa.ConvertAll(p => p.MinLineNumber));
                 Assert.Equal(new[] { 4, 6 }, Pos.PortHa.ConvertAll(p => p.MaxLineNumber));
 
+                // A repeated banner from COM5, numbered first, keeps its number and its lines.
+                Detect(pos, host5);
+                Assert.Equal(new[] { 2, 1 }, Pos.PortHa.ConvertAll(p => p.Number));
+                Assert.Equal(new[] { 4, 6 }, Pos.PortHa.ConvertAll(p => p.MaxLineNumber));
+
                 com5.SendCall(2, "5551234");
                 Deliver(pos, host5);
                 Assert.Equal(new[] { "NU:1Po:5MNL:6L2C5551234@\r\n" }, received);
