@@ -18,6 +18,7 @@ namespace PosTester
         private IContainer components = null;
         public static List<PortsHa> PortHa = null;
         private static List<SerialPort> serialPort = new List<SerialPort>();
+        private static readonly object portHaLock = new object();
         #endregion
 
         #region GUI Events
@@ -45,10 +46,10 @@ namespace PosTester
         public delegate void MyDele(string data);
         private event customHandler1 DataReceived1;
         public event customHandler1 DataReceived;
-        string InputData = string.Empty;
         /// <summary>
         /// SerialPort raises DataReceived on a worker thread, so handlers of DataReceived must
-        /// marshal to the UI thread. Each call sees only what has arrived so far.
+        /// marshal to the UI thread. Each call sees only what has arrived so far, and calls from
+        /// several ports take PortHa one at a time.
         /// </summary>
         public void sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -56,7 +57,8 @@ namespace PosTester
             if (!sp.IsOpen)
                 return;
 
-            InputData = sp.ReadExisting();
+            string InputData = sp.ReadExisting();
+            lock (portHaLock)
             if (InputData != string.Empty)
             {
                 if (InputData.Contains("www.callerid-device.example"))

@@ -122,6 +122,32 @@ namespace PosTester.Tests
                 com5.SendCall(2, "5551234");
                 Deliver(pos, host5);
                 Assert.Equal(new[] { "NU:1Po:5MNL:6L2C5551234@\r\n" }, received);
+
+                // Both boxes at once, banners among records: each record keeps its own box and lines.
+                received.Clear();
+                var errors = new List<Exception>();
+                void Talk(CallerIdBox box, SerialPort host, string number)
+                {
+                    for (int i = 0; i < 300; i++)
+                    {
+                        try
+                        {
+                            if (i % 3 == 0) host.Write("@"); else box.SendCall(1, number);
+                            Assert.True(SpinWait.SpinUntil(() => host.BytesToRead > 0, 3000));
+                            Thread.Sleep(2);
+                            pos.sp_DataReceived(host, null);
+                        }
+                        catch (Exception e) { lock (errors) errors.Add(e); }
+                    }
+                }
+                var talk5 = new Thread(() => Talk(com5, host5, "5555555"));
+                talk5.Start();
+                Talk(com3, host3, "3333333");
+                talk5.Join();
+                Assert.Empty(errors);
+                Assert.Equal(2, Pos.PortHa.Count);
+                var records = new[] { "NU:1Po:5MNL:5L1C5555555@\r\n", "NU:2Po:3MNL:1L1C3333333@\r\n" };
+                Assert.All(received, r => Assert.Contains(r, records));
             }
         }
 
