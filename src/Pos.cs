@@ -142,7 +142,6 @@ namespace PosTester
                     var nm = "Po:" + CallerIDNumber;
                     var mnl = "";
                     var hnd = "";
-                    var ltwo = "";
                     var nu = "";
 
                     // If the port is unknown or hnd is not numeric, nu and mnl stay empty. The
@@ -241,7 +240,6 @@ namespace PosTester
             // ports from the earlier Start stay in the list.
             PortHa = new List<PortsHa>();
 
-            string[] ports = SerialPortService.GetAvailableSerialPorts();
             string[] comNames = SerialPort.GetPortNames();
             // An empty pn selects every port, and names are compared without regard to case.
             foreach (var item in comNames.Where(x => x.ToUpper() == pn.ToUpper() || pn == ""))
