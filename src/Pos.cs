@@ -102,13 +102,8 @@ namespace PosTester
                         {
                             readline = 4;
                         }
-                        // The entry just added.
-                        var resultPort = newport;
-                        if (resultPort != null)
-                        {
-                            resultPort.Line = readline;
-                            resultPort.State = true;
-                        }
+                        newport.Line = readline;
+                        newport.State = true;
                     }
                     // Ports are renumbered in COM order after each banner. Each port gets a
                     // contiguous block of global line numbers, and hd holds the sum of the line
