@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO.Ports;
-using System.Runtime.Remoting.Channels;
 using System.Windows.Forms;
 using System.Linq;
-using System.Media;
 
 
 namespace PosTester
