@@ -69,13 +69,13 @@ namespace PosTester
                         // Drops any earlier entry for the same COM number, so a repeated banner
                         // replaces it under the same Number. SingleOrDefault throws if two entries
                         // share a ComNumber.
-                        var exportPort = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(portnumber));
-                        if (exportPort != null)
-                            PortHa.Remove(exportPort);
+                        var earlierPort = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(portnumber));
+                        if (earlierPort != null)
+                            PortHa.Remove(earlierPort);
                         var newport = new PortsHa()
                         {
                             ComName = sp.PortName,
-                            Number = exportPort?.Number ?? PortHa.Count + 1,
+                            Number = earlierPort?.Number ?? PortHa.Count + 1,
                             ComNumber = int.Parse(portnumber)
                         };
                         PortHa.Add(newport);
@@ -84,31 +84,31 @@ namespace PosTester
                         // ReadExisting does not wait, so this pause gives the reply to the
                         // line-count query time to arrive.
                         System.Threading.Thread.Sleep(10);
-                        var readlineCount = sp.ReadExisting();
-                        int readline = 4;
+                        var lineCountReply = sp.ReadExisting();
+                        int lineCount = 4;
                         try
                         {
-                            if (readlineCount.Trim() != "")
+                            if (lineCountReply.Trim() != "")
                             {
                                 // Only the first character of the reply is read, so one digit is
                                 // the most a line count can be. An empty or unparsable reply keeps
                                 // the default of 4.
-                                readline = int.Parse(readlineCount.Replace("L?@\r", "").Substring(0, 1));
+                                lineCount = int.Parse(lineCountReply.Replace("L?@\r", "").Substring(0, 1));
                             }
                         }
                         catch
                         {
-                            readline = 4;
+                            lineCount = 4;
                         }
-                        newport.Line = readline;
+                        newport.Line = lineCount;
                         newport.State = true;
                     }
                     // Ports are renumbered in COM order after each banner. Each port gets a
-                    // contiguous block of global line numbers, and hd holds the sum of the line
-                    // counts of all earlier ports. Example: COM3 with 4 lines gets 1..4, then COM5
-                    // with 2 lines gets 5..6.
+                    // contiguous block of global line numbers, and earlierLines holds the sum of
+                    // the line counts of all earlier ports. Example: COM3 with 4 lines gets 1..4,
+                    // then COM5 with 2 lines gets 5..6.
                     PortHa = PortHa.OrderBy(n => n.ComNumber).ToList();
-                    int hd = 0;
+                    int earlierLines = 0;
                     for (int i = 0; i < PortHa.Count; i++)
                     {
                         if (i == 0)
@@ -118,9 +118,9 @@ namespace PosTester
                         }
                         else
                         {
-                            hd = hd + PortHa[i - 1].Line;
+                            earlierLines = earlierLines + PortHa[i - 1].Line;
                             PortHa[i].MinLineNumber = PortHa[i - 1].MaxLineNumber + 1;
-                            PortHa[i].MaxLineNumber = hd + PortHa[i].Line;
+                            PortHa[i].MaxLineNumber = earlierLines + PortHa[i].Line;
                         }
                     }
                 }
@@ -131,17 +131,17 @@ namespace PosTester
                     {
                         InputData = InputData.Remove(0, 2);
                     }
-                    var CallerIDNumber = sp.PortName.ToLower().Replace("com", "");
-                    var nm = "Po:" + CallerIDNumber;
+                    var portnumber = sp.PortName.ToLower().Replace("com", "");
+                    var po = "Po:" + portnumber;
                     var mnl = "";
-                    var hnd = "";
+                    var localLine = "";
                     var nu = "";
 
-                    // If the port is unknown or hnd is not numeric, nu and mnl stay empty. The
-                    // message then goes out without those prefixes.
+                    // If the port is unknown or localLine is not numeric, nu and mnl stay empty.
+                    // The message then goes out without those prefixes.
                     try
                     {
-                        var thisport = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(CallerIDNumber));
+                        var thisport = PortHa.SingleOrDefault(n => n.ComNumber == int.Parse(portnumber));
                         if (thisport != null)
                         {
                             if (InputData.Contains("C") && InputData.Contains("@"))
@@ -149,17 +149,17 @@ namespace PosTester
                                 // The line number is the text before the first 'C' or 'H', with
                                 // 'L' and line breaks removed. The HND check runs second and wins
                                 // if both match.
-                                hnd = InputData.Split('C')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
+                                localLine = InputData.Split('C')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
                             }
                             if (InputData.Contains("HND"))
                             {
-                                hnd = InputData.Split('H')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
+                                localLine = InputData.Split('H')[0].Replace("L", "").Replace("\r", "").Replace("\n", "");
                             }
-                            if (hnd.Trim() != "")
+                            if (localLine.Trim() != "")
                             {
                                 // Turns the box's local line into a global one. Example:
-                                // MinLineNumber 5 and hnd "2" give MNL:6.
-                                mnl = "MNL:" + (thisport.MinLineNumber + int.Parse(hnd) - 1);
+                                // MinLineNumber 5 and localLine "2" give MNL:6.
+                                mnl = "MNL:" + (thisport.MinLineNumber + int.Parse(localLine) - 1);
                             }
                             else
                             {
@@ -182,14 +182,14 @@ namespace PosTester
                                 InputData = InputData.Replace("\n", "");                                
                                 // The output is "NU:<n>Po:<com>MNL:<line><data>" followed by a
                                 // newline.
-                                DataReceived(nu + nm + mnl + InputData + "\n");
+                                DataReceived(nu + po + mnl + InputData + "\n");
                             }
                             else if (InputData.Contains("HND"))
                             {
                                 InputData = InputData.Replace("\n", "");
                                 InputData = InputData.Replace("\r", "");
 
-                                DataReceived(nu + nm + mnl + InputData + "\n");
+                                DataReceived(nu + po + mnl + InputData + "\n");
                                 
                             }
                             else
@@ -225,7 +225,7 @@ namespace PosTester
         {
             Start("", 115200);
         }
-        public void Start(string pn, Int32 BoundRate)
+        public void Start(string portName, Int32 baudRate)
         {
 
 
@@ -234,12 +234,12 @@ namespace PosTester
             PortHa = new List<PortsHa>();
 
             string[] comNames = SerialPort.GetPortNames();
-            // An empty pn selects every port, and names are compared without regard to case.
-            foreach (var item in comNames.Where(x => x.ToUpper() == pn.ToUpper() || pn == ""))
+            // An empty portName selects every port, and names are compared without regard to case.
+            foreach (var item in comNames.Where(x => x.ToUpper() == portName.ToUpper() || portName == ""))
             {
                 // A baud rate of 0 falls back to 1200.
-                Int32 bRound = BoundRate == 0 ? 1200 : BoundRate;
-                SerialPort sp = new SerialPort(item, bRound, Parity.None, 8, StopBits.One);
+                Int32 portBaudRate = baudRate == 0 ? 1200 : baudRate;
+                SerialPort sp = new SerialPort(item, portBaudRate, Parity.None, 8, StopBits.One);
                 sp.Handshake = Handshake.None;
                 sp.ReadTimeout = 100;
                 sp.RtsEnable = true;
